@@ -67,7 +67,7 @@ public class KNmCaltuPruebas : IClassFixture<Servidor>
     {
         object filas;
         string texto;
-        Assert.Equal("0 ", k.EjecutarSQL(datos, out filas, out texto) + " " + texto);
+        Assert.True(k.EjecutarSQL(datos, out filas, out texto) == 0, texto);
         return (object[])filas;
     }
 

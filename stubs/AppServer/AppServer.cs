@@ -83,15 +83,7 @@ namespace AppServer
 
         public int ManejoDeTransac(object[] pDataIn, out object[] pDataOut, out string pStError)
         {
-            string orden = pDataIn[0] as string;
-            if (!new[] { "BEGIN", "COMMIT", "ROLLBACK" }.Contains(orden))
-            {
-                Ingresado();
-                pDataOut = null;
-                pStError = "Orden de transaccion desconocida: " + orden;
-                return 1;
-            }
-            return Intentar(() => Filas(Comando(orden, null), -1), out pDataOut, out pStError);
+            return Intentar(() => Filas(Comando((string)pDataIn[0], null), -1), out pDataOut, out pStError);
         }
 
         public object AS_GetProviderNames()
