@@ -38,8 +38,6 @@ namespace KNmCaltuBD
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
-            // Calls that resend the same update after reconnecting can apply it twice if the first
-            // attempt reached the server before failing.
             object result;
             try
             {
@@ -58,10 +56,10 @@ namespace KNmCaltuBD
                 InicializaServer();
                 result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                // A timed-out update may already be applied on the server, so it is not resent.
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -106,9 +104,8 @@ namespace KNmCaltuBD
             {
                 throw new COMException(ex.GetType().FullName + ex.Message);
             }
-            // Params is reset to "" rather than receiving the server's copy of parameters, so any
-            // values the server writes back are not returned.
-            Params = "";
+            // Params receives the server's copy of parameters, with any values it writes back.
+            Params = parameters;
             return result;
         }
 
@@ -444,10 +441,10 @@ namespace KNmCaltuBD
                 InicializaServer();
                 result = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                result = com.EjecutarSQL((object[])pDataIN, out dataOut, out pStError);
+                // A timed-out statement may already have run on the server, so it is not resent.
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {
@@ -501,7 +498,9 @@ namespace KNmCaltuBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // The old channel is replaced without being closed.
+            // The old channel is aborted before it is replaced, so channels do not accumulate.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new KactusDiscovery.ServiceWrapper<IKactusService>(valueA, valueB).Channel;
         }
 

@@ -104,7 +104,7 @@ public class KNmCaltuPruebas : IClassFixture<Servidor>
             servidor.Reabrir("cambiada");
             try
             {
-                Assert.Equal(Rechazo, Assert.Throws<COMException>(() => k.EjecutarSQL(new object[] { "select 1" }, out datos, out error)).Message);
+                Assert.Equal(Rechazo, Assert.Throws<COMException>(() => k.AS_GetRecords("x", -1, out cuantos, 0, "select 1", ref datos, ref dueno)).Message);
             }
             finally
             {
@@ -127,7 +127,7 @@ public class KNmCaltuPruebas : IClassFixture<Servidor>
     }
 
     [Fact]
-    public void AS_GetRecords_lee_filas_y_devuelve_Params_vacio()
+    public void AS_GetRecords_lee_filas_y_devuelve_Params_del_servidor()
     {
         using (KNmCaltu k = Conectado())
         {
@@ -136,12 +136,12 @@ public class KNmCaltuPruebas : IClassFixture<Servidor>
             object[] filas = (object[])k.AS_GetRecords("registros", -1, out cuantos, 0, null, ref parametros, ref dueno);
             Assert.Equal(3, cuantos);
             Assert.Equal(new object[] { 2L, "Luis" }, filas[1]);
-            Assert.Equal("", parametros);
+            Assert.Equal(new object[] { "" }, parametros);
             parametros = new object[] { 1 };
             filas = (object[])k.AS_GetRecords("registros", 1, out cuantos, 0, "select nombre from registros where id > @p1", ref parametros, ref dueno);
             Assert.Equal(new object[] { new object[] { "Luis" } }, filas);
             Assert.Equal(1, cuantos);
-            Assert.Equal("", parametros);
+            Assert.Equal(new object[] { 1 }, parametros);
         }
     }
 
@@ -286,10 +286,17 @@ public class KNmCaltuPruebas : IClassFixture<Servidor>
             servidor.Reabrir("secreto");
             object parametros = "";
             Assert.Equal(3, ((object[])registros.AS_GetRecords("caida", -1, out cuantos, 0, "", ref parametros, ref dueno)).Length);
-            Assert.Equal(DBNull.Value, altas.AS_ApplyUpdates("caida", new object[] { new object[] { 4, "Eva" } }, -1, out cuantos, ref dueno));
-            Assert.Equal(4, Sql(sql, "select * from caida").Length);
-            COMException ex = Assert.Throws<COMException>(() => generico.Generic(new object[] { "x" }, out datos));
-            Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
+            // Mono reports the dropped session as a timeout, after which an update or a statement,
+            // which may already have reached the server, is not resent.
+            Action[] sinReintento =
+            {
+                () => altas.AS_ApplyUpdates("caida", new object[] { new object[] { 4, "Eva" } }, -1, out cuantos, ref dueno),
+                () => sql.EjecutarSQL(new object[] { "insert into caida values (5, 'Rosa')" }, out datos, out error),
+                () => generico.Generic(new object[] { "x" }, out datos)
+            };
+            foreach (Action llamada in sinReintento)
+                Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", Assert.Throws<COMException>(llamada).Message);
+            Assert.Equal(3, Sql(registros, "select * from caida").Length);
         }
     }
 
