@@ -11,7 +11,7 @@ namespace KNmCaltuBD
     [ComVisible(true), Guid("0C4EBBD3-517D-4930-9C2F-EDF2D400228D")]
     public interface IKNmCaltu
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStServicio);
         /// <summary>
         /// Returns the service status; InicializaServer treats 1 as a failed login and raises its
         /// error text.

@@ -24,8 +24,8 @@ namespace KNmCaltuBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
         /// <summary>
         /// Shown to the user when the session has lapsed; several methods put it in place of the
         /// transport error text.
@@ -487,21 +487,21 @@ namespace KNmCaltuBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             // A 0 result from a transport failure is not caught here, so the retry that follows
             // can still run on a channel that is not logged in.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
                 throw new COMException(g_Txterror);
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStServicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_servicio = pStServicio;
             // The old channel is aborted before it is replaced, so channels do not accumulate.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new KactusDiscovery.ServiceWrapper<IKactusService>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<IKactusService>(pStServidor, pStServicio).Channel;
         }
 
         public void Dispose()

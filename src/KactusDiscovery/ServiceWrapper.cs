@@ -8,15 +8,15 @@ using System.Xml;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Opens the session channel to the service valueB of the app server at valueA (host:port).
+    /// Opens the session channel to the service servicio of the app server at servidor (host:port).
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string servicio)
         {
-            ChannelFactory<T> factory = new ChannelFactory<T>(Enlace.Crear(), new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            ChannelFactory<T> factory = new ChannelFactory<T>(Enlace.Crear(), new EndpointAddress("net.tcp://" + servidor + "/" + servicio));
             Enlace.AsignarTiposConocidos(factory.Endpoint.Contract);
             Channel = factory.CreateChannel();
         }
